@@ -25,7 +25,10 @@ public partial class MainWindow : Window
     // Інсталер бере повний лаунчер: парсимо поле launcher_full.url з manifest.
     // Fallback на launcher_modern_url / ArcanumVSLauncher-modern.exe, якщо
     // manifest ще не оновлено.
-    private const string ManifestUrl = "https://launcher-downloads.example/launcher/manifest.json";
+    // SETUP_MANIFEST_URL вказує інший manifest (напр. сервер-замінник на цій машині).
+    private static readonly string ManifestUrl =
+        Environment.GetEnvironmentVariable("SETUP_MANIFEST_URL")
+        ?? "https://launcher-downloads.example/launcher/manifest.json";
 
     private readonly CancellationTokenSource _cts = new();
 
