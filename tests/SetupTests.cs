@@ -33,15 +33,17 @@ public class SetupTests
     private static readonly string DownloadDir = Path.Combine(Root, "ArcanumLauncherSetup");
     private static readonly string Exe = Path.Combine(DownloadDir, "ArcanumVSLauncher.exe");
     private static readonly byte[] Launcher = RandomNumberGenerator.GetBytes(50 * 1024 * 1024 + 4096);
+    private static readonly string BaseUrl;
     private static readonly string LauncherUrl;
 
     static SetupTests()
     {
         var server = DownloadServer.Program.Build([Served, "--urls", "http://127.0.0.1:0"]);
         server.StartAsync().GetAwaiter().GetResult();
-        LauncherUrl = server.Urls.First() + "/full.exe";
+        BaseUrl = server.Urls.First();
+        LauncherUrl = BaseUrl + "/full.exe";
         File.WriteAllBytes(Path.Combine(Served, "full.exe"), Launcher);
-        Environment.SetEnvironmentVariable("SETUP_MANIFEST_URL", server.Urls.First() + "/manifest.json");
+        Environment.SetEnvironmentVariable("SETUP_MANIFEST_URL", BaseUrl + "/manifest.json");
         Environment.SetEnvironmentVariable("TMPDIR", Root);
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
     }
@@ -133,10 +135,9 @@ public class SetupTests
     {
         var small = RandomNumberGenerator.GetBytes(1024);
         File.WriteAllBytes(Path.Combine(Served, "small.exe"), small);
-        var smallUrl = LauncherUrl.Replace("full.exe", "small.exe");
         foreach (var full in new[]
                  {
-                     new { url = smallUrl, sha256 = Sha(small), size = small.Length },
+                     new { url = BaseUrl + "/small.exe", sha256 = Sha(small), size = small.Length },
                      new { url = LauncherUrl, sha256 = Sha(Launcher), size = Launcher.Length + 1 },
                      new { url = LauncherUrl, sha256 = Sha(small), size = Launcher.Length },
                  })
