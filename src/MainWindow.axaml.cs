@@ -104,6 +104,12 @@ public partial class MainWindow : Window
             req.Headers.Range = new RangeHeaderValue(resumeFrom, null);
         using var resp = await http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, ct);
         var resumed = resp.StatusCode == System.Net.HttpStatusCode.PartialContent;
+        // .part уже повний або більший за файл (напр. rename не вдався) — сервер
+        // відповідає 416. Видаляємо .part, щоб наступна спроба качала заново.
+        if (resp.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
+        {
+            try { File.Delete(partPath); } catch { }
+        }
         if (!resp.IsSuccessStatusCode && resp.StatusCode != System.Net.HttpStatusCode.PartialContent)
             resp.EnsureSuccessStatusCode();
 

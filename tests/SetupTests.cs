@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -128,6 +129,16 @@ public class SetupTests
         var (_, exe) = await Download();
 
         Assert.True(File.ReadAllBytes(exe).AsSpan().SequenceEqual(expected));
+
+        // Повний .part (напр. rename не вдався): Range з його довжини сервер відкидає 416;
+        // .part видалено, тож наступна спроба качає заново, а не впирається в той самий 416.
+        File.WriteAllBytes(Exe + ".part", Launcher);
+        WriteManifest(new { launcher_full = new { url = LauncherUrl, sha256 = Sha(Launcher), size = Launcher.Length } });
+
+        await Assert.ThrowsAsync<HttpRequestException>(Download);
+        (_, exe) = await Download();
+
+        Assert.True(File.ReadAllBytes(exe).AsSpan().SequenceEqual(Launcher));
     }
 
     [AvaloniaFact]
