@@ -222,13 +222,13 @@ public partial class MainWindow : Window
             long sz = full.TryGetProperty("size", out var z) ? z.GetInt64() : 0;
             return new FullReleaseInfo(url, sha, sz);
         }
-        var urlSh = doc.RootElement.TryGetProperty("launcher_modern_url", out var f)
+        var modernUrl = doc.RootElement.TryGetProperty("launcher_modern_url", out var f)
             && !string.IsNullOrWhiteSpace(f.GetString())
             ? f.GetString()!
             : "https://launcher-downloads.example/launcher/ArcanumVSLauncher-modern.exe";
         string? sha2 = doc.RootElement.TryGetProperty("launcher_modern_sha256", out var s2) ? s2.GetString() : null;
         long sz2 = doc.RootElement.TryGetProperty("launcher_modern_size", out var z2) ? z2.GetInt64() : 0;
-        return new FullReleaseInfo(urlSh, sha2, sz2);
+        return new FullReleaseInfo(modernUrl, sha2, sz2);
     }
 
     /// <summary>SHA-256 файлу streaming'ом (не вантажить у пам'ять повністю).</summary>
